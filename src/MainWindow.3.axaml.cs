@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Path = Avalonia.Controls.Shapes.Path;
@@ -14,6 +15,15 @@ public partial class MainWindow : Window, IMainWindowDialogService
     /// icons only where this font is installed.
     /// </summary>
     private static readonly FontFamily IconFont = new("Segoe Fluent Icons");
+
+    // The controls that InitializeComponent registers in the window's name scope.
+    private TextBox PairDigit0 => this.FindControl<TextBox>("PairDigit0")!;
+    private TextBox PairDigit1 => this.FindControl<TextBox>("PairDigit1")!;
+    private TextBox PairDigit2 => this.FindControl<TextBox>("PairDigit2")!;
+    private TextBox PairDigit3 => this.FindControl<TextBox>("PairDigit3")!;
+    private TextBox PairDigit4 => this.FindControl<TextBox>("PairDigit4")!;
+    private TextBox PairDigit5 => this.FindControl<TextBox>("PairDigit5")!;
+    private Button PairButton => this.FindControl<Button>("PairButton")!;
 
     /// <summary>
     /// Builds the whole window in code rather than from markup. Named controls go into a private
@@ -170,10 +180,10 @@ public partial class MainWindow : Window, IMainWindowDialogService
             Height = 20,
             CornerRadius = new CornerRadius(10),
             VerticalAlignment = VerticalAlignment.Center,
-            [!Border.BackgroundProperty] = new Binding("ConnectionStatusBrush"),
+            [!Border.BackgroundProperty] = new Binding("PairStatusIconBackground"),
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("ConnectionStatusGlyph"),
+                [!TextBlock.TextProperty] = new Binding("PairStatusIconText"),
                 Classes = { "icon" },
                 FontFamily = IconFont,
                 FontSize = 11,
@@ -199,7 +209,7 @@ public partial class MainWindow : Window, IMainWindowDialogService
                         statusDot,
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("ConnectionStatusTitle"),
+                            [!TextBlock.TextProperty] = new Binding("VibeLinkStatusText"),
                             FontSize = 17,
                             FontWeight = FontWeight.Bold
                         }
@@ -207,7 +217,7 @@ public partial class MainWindow : Window, IMainWindowDialogService
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("ConnectionStatusDetail"),
+                    [!TextBlock.TextProperty] = new Binding("LastSyncText"),
                     FontSize = 14,
                     FontWeight = FontWeight.SemiBold,
                     Foreground = FindBrush("AppTextMutedBrush")
@@ -226,8 +236,8 @@ public partial class MainWindow : Window, IMainWindowDialogService
                 Classes = { "pair-digit" },
                 TextAlignment = TextAlignment.Center,
                 MaxLength = 1,
-                [!TextBox.TextProperty] = new Binding($"PairCodeDigit{i}") { Mode = BindingMode.TwoWay },
-                [!InputElement.IsEnabledProperty] = new Binding("CanEditPairCode")
+                [!TextBox.TextProperty] = new Binding($"PairDigit{i}") { Mode = BindingMode.TwoWay },
+                [!InputElement.IsEnabledProperty] = new Binding("IsNotPaired")
             };
             // The focus and text-change handlers are attached per box. Their logic lives elsewhere
             // in this partial class.
@@ -235,7 +245,7 @@ public partial class MainWindow : Window, IMainWindowDialogService
             digit.TextChanged += PairDigitBox_TextChanged;
             // Each digit box is registered as PairDigit0 to PairDigit5. Code that moves focus
             // between boxes by name depends on this exact pattern and on the count of six matching
-            // the PairCodeDigit0..5 bindings.
+            // the PairDigit0..5 bindings.
             nameScope.Register(digit.Name, digit);
             pairRow.Children.Add(digit);
         }
@@ -246,8 +256,8 @@ public partial class MainWindow : Window, IMainWindowDialogService
             Margin = new Thickness(4, 0, 0, 0),
             MinWidth = 82,
             Classes = { "primary" },
-            [!Visual.IsVisibleProperty] = new Binding("CanEditPairCode"),
-            [!InputElement.IsEnabledProperty] = new Binding("CanSubmitPairCode"),
+            [!Visual.IsVisibleProperty] = new Binding("IsNotPaired"),
+            [!InputElement.IsEnabledProperty] = new Binding("CanPair"),
             Content = IconLabel("\uEC61", "配对", 8, 15)
         };
         pairButton.Click += PairButton_Click;
@@ -275,7 +285,7 @@ public partial class MainWindow : Window, IMainWindowDialogService
                 pairRow,
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("PairingDetail"),
+                    [!TextBlock.TextProperty] = new Binding("PairIdText"),
                     FontFamily = new FontFamily("Cascadia Mono, Consolas"),
                     FontSize = 13,
                     FontWeight = FontWeight.SemiBold,
@@ -287,8 +297,8 @@ public partial class MainWindow : Window, IMainWindowDialogService
                     Spacing = 9,
                     Children =
                     {
-                        CommandButton("CheckServerCommand", "\uE774", "检查 VibeLink"),
-                        CommandButton("SyncNowCommand", "\uE8A7", "立即同步状态", true)
+                        CommandButton("CheckVibeLinkCommand", "\uE774", "检查 VibeLink"),
+                        CommandButton("PublishCommand", "\uE8A7", "立即同步状态", true)
                     }
                 }
             }
@@ -329,12 +339,13 @@ public partial class MainWindow : Window, IMainWindowDialogService
                     {
                         CommandButton("CheckHooksCommand", "\uE9D5", "检查 hook"),
                         CommandButton("InstallHooksCommand", "\uE710", "安装 hook", true),
-                        CommandButton("UninstallHooksCommand", "\uF16B", "卸载 hook")
+                        CommandButton("UninstallHooksCommand", "\uF16B", "卸载 hook"),
+                        CommandButton("CopyHooksCommand", "\uE8C8", "复制 hook 配置")
                     }
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("HookStatusMessage"),
+                    [!TextBlock.TextProperty] = new Binding("AgentPathText"),
                     FontSize = 12,
                     TextWrapping = TextWrapping.Wrap,
                     Foreground = FindBrush("AppTextMutedBrush")
@@ -351,8 +362,8 @@ public partial class MainWindow : Window, IMainWindowDialogService
             Spacing = 16,
             Children =
             {
-                SessionSummary("Codex", "CodexSessions"),
-                SessionSummary("Claude Code", "ClaudeSessions")
+                SessionSummary("Codex", "CodexSummary"),
+                SessionSummary("Claude Code", "ClaudeSummary")
             }
         };
     }
@@ -377,11 +388,11 @@ public partial class MainWindow : Window, IMainWindowDialogService
         {
             Name = "DebugStateComboBox",
             Width = 124,
-            [!ComboBox.SelectedIndexProperty] = new Binding("DebugStateIndex"),
+            [!ComboBox.SelectedIndexProperty] = new Binding("SelectedDebugStateIndex"),
             FontSize = 14,
             FontWeight = FontWeight.SemiBold
         };
-        // The item order must match DebugStateIndex in the view model: index 0 is "permission",
+        // The item order must match SelectedDebugStateIndex in the view model: index 0 is "permission",
         // through index 5 "idle". Reordering these lines changes which state an index selects. The
         // Tag holds the state key as a string.
         debugStateComboBox.Items.Add(new ComboBoxItem { Content = "需要授权", Tag = "permission" });
@@ -414,7 +425,7 @@ public partial class MainWindow : Window, IMainWindowDialogService
                     Children =
                     {
                         debugStateComboBox,
-                        CommandButton("SendDebugStateCommand", "\uE724", "发送状态")
+                        CommandButton("DebugPushCommand", "\uE724", "发送状态")
                     }
                 },
                 new Border
@@ -438,13 +449,13 @@ public partial class MainWindow : Window, IMainWindowDialogService
                     Spacing = 10,
                     Children =
                     {
-                        CommandButton("ClearStateCommand", "\uE74D", "清空状态"),
-                        CommandButton("RefreshStateCommand", "\uE72C", "刷新状态")
+                        CommandButton("ClearCommand", "\uE74D", "清空状态"),
+                        CommandButton("RefreshCommand", "\uE72C", "刷新状态")
                     }
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("DebugStatusText"),
+                    [!TextBlock.TextProperty] = new Binding("DebugMessage"),
                     FontSize = 14,
                     FontWeight = FontWeight.SemiBold,
                     Foreground = FindBrush("AppTextMutedBrush")

@@ -16,8 +16,16 @@ namespace VibeLink.Windows
 {
     public partial class MainWindow : Window, IMainWindowDialogService
     {
-        private static readonly IBrush DialogBackgroundBrush;
-        private static readonly IBrush DialogMutedTextBrush;
+        /// <summary>
+        /// Shared by every dialog this window builds, so all dialogs get the same dark background;
+        /// static, so it is parsed once.
+        /// </summary>
+        private static readonly IBrush DialogBackgroundBrush = SolidColorBrush.Parse("#1D1D1D");
+        /// <summary>
+        /// Grey for secondary dialog text, so it reads as less prominent than the main text on that
+        /// background.
+        /// </summary>
+        private static readonly IBrush DialogMutedTextBrush = SolidColorBrush.Parse("#A9A9A9");
 
         private readonly DispatcherTimer _pairStatusTimer;
         private readonly MainWindowViewModel _viewModel;

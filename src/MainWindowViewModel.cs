@@ -477,7 +477,7 @@ public sealed class MainWindowViewModel : ViewModelBase
         VibeLinkStatusText = _config.IsPaired ? "已配对" : "未配对";
         LastSyncText = _config.IsPaired
             ? _config.LastPublishedAt is { } when
-                ? $"已绑定 iPhone。最后同步：{when:HH:mm:ss}"
+                ? $"已绑定 iPhone。最后同步：{when.ToLocalTime():HH:mm:ss}"
                 : "已绑定 iPhone，可以同步状态。"
             : "请先输入 iPhone 配对码绑定这台 Windows 电脑。";
         PairIdText = _config.IsPaired ? $"Pair ID: {_config.PairId}" : "Pair ID: 未配对";

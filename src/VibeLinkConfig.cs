@@ -64,20 +64,17 @@ internal sealed class VibeLinkConfig
     public PairCredentials? Credentials => IsPaired ? new PairCredentials(PairId!, PairSecret!) : null;
 
     /// <summary>
-    /// Never throws: a missing file yields defaults without environment overrides, while an
-    /// unreadable or malformed file yields defaults with them.
+    /// Never throws: a missing, unreadable or malformed file yields defaults, and the environment
+    /// overrides apply in every case.
     /// </summary>
     public static VibeLinkConfig Load()
     {
         try
         {
-            if (!File.Exists(ConfigPath))
-            {
-                return new VibeLinkConfig();
-            }
-
-            // A literal JSON null deserializes to null, hence the fallback to a fresh instance.
-            var config = JsonSerializer.Deserialize<VibeLinkConfig>(File.ReadAllText(ConfigPath), JsonOptions) ?? new VibeLinkConfig();
+            // A missing file and a literal JSON null both fall back to a fresh instance.
+            var config = (File.Exists(ConfigPath)
+                ? JsonSerializer.Deserialize<VibeLinkConfig>(File.ReadAllText(ConfigPath), JsonOptions)
+                : null) ?? new VibeLinkConfig();
             config.ApplyEnvironmentOverrides();
             return config;
         }
