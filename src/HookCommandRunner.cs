@@ -68,7 +68,7 @@ internal static class HookCommandRunner
         return empty.RootElement.Clone();
     }
 
-    private static HookEvent BuildEvent(string agent, string eventName, JsonElement payload)
+    internal static HookEvent BuildEvent(string agent, string eventName, JsonElement payload)
     {
         var sessionId = JsonPayloadReader.FindNestedString(payload, "session_id", "sessionId");
         var workspace = JsonPayloadReader.FindNestedString(payload, "cwd");

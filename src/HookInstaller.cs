@@ -48,8 +48,9 @@ internal sealed class HookInstaller
 
     public void Uninstall()
     {
-        RemoveHooks(CodexHooksPath, "codex-hook");
-        RemoveHooks(ClaudeSettingsPath, "claude-hook");
+        var exePath = CurrentExePath();
+        RemoveHooks(CodexHooksPath, "codex-hook", exePath);
+        RemoveHooks(ClaudeSettingsPath, "claude-hook", exePath);
     }
 
     public string BuildHookSnippet()
@@ -72,7 +73,7 @@ internal sealed class HookInstaller
             var entries = GetOrCreateArray(hooks, eventName);
             // Old entries for this event are removed before adding the new one, so repeated
             // installs replace rather than duplicate, and a changed exe path is picked up.
-            RemoveVibeLinkEntries(entries, "codex-hook");
+            RemoveVibeLinkEntries(entries, "codex-hook", exePath);
             entries.Add(BuildCodexEntry(exePath, eventName));
         }
 
@@ -87,14 +88,14 @@ internal sealed class HookInstaller
         foreach (var eventName in ClaudeEvents)
         {
             var entries = GetOrCreateArray(hooks, eventName);
-            RemoveVibeLinkEntries(entries, "claude-hook");
+            RemoveVibeLinkEntries(entries, "claude-hook", exePath);
             entries.Add(BuildClaudeEntry(exePath, eventName));
         }
 
         WriteRoot(ClaudeSettingsPath, root);
     }
 
-    private static void RemoveHooks(string path, string marker)
+    private static void RemoveHooks(string path, string marker, string exePath)
     {
         var root = LoadRoot(path);
         // With no hooks object there is nothing to remove and the file is not rewritten.
@@ -108,7 +109,7 @@ internal sealed class HookInstaller
         {
             if (property.Value is JsonArray entries)
             {
-                RemoveVibeLinkEntries(entries, marker);
+                RemoveVibeLinkEntries(entries, marker, exePath);
                 // Only event arrays left empty by this removal are dropped; arrays that still hold
                 // other tools' hooks stay.
                 if (entries.Count == 0)
@@ -277,12 +278,12 @@ internal sealed class HookInstaller
         return array;
     }
 
-    private static void RemoveVibeLinkEntries(JsonArray entries, string marker)
+    private static void RemoveVibeLinkEntries(JsonArray entries, string marker, string exePath)
     {
         // Walks backwards so RemoveAt does not shift entries still to be visited.
         for (var index = entries.Count - 1; index >= 0; index--)
         {
-            if (NodeContainsVibeLinkCommand(entries[index], marker))
+            if (NodeContainsVibeLinkCommand(entries[index], marker, exePath))
             {
                 entries.RemoveAt(index);
             }
