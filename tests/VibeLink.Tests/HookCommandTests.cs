@@ -6,10 +6,6 @@ namespace VibeLink.Windows.Tests;
 
 public class HookCommandTests
 {
-    private static StateTransition Apply(string agent, string eventName, string payload) =>
-        new LocalStateStore(VibeLinkConfig.Load()).ApplyEvent(
-            HookCommandRunner.BuildEvent(agent, eventName, JsonDocument.Parse(payload).RootElement));
-
     private static IReadOnlyDictionary<string, SessionSnapshot> Sessions() =>
         new LocalStateStore(VibeLinkConfig.Load()).Snapshot().Sessions;
 
@@ -60,11 +56,11 @@ public class HookCommandTests
     public void Attention_does_not_replace_permission_and_done_needs_a_session()
     {
         using var sandbox = new Sandbox();
-        Apply("Codex", "PermissionRequest", """{"session_id":"s1"}""");
-        Apply("Codex", "Notification", """{"session_id":"s1","message":"waiting"}""");
+        Sandbox.Apply("Codex", "PermissionRequest", """{"session_id":"s1"}""");
+        Sandbox.Apply("Codex", "Notification", """{"session_id":"s1","message":"waiting"}""");
         Assert.Equal("permission", Sessions()["codex:s1"].State);
 
-        var stop = Apply("Codex", "Stop", """{"session_id":"unknown"}""");
+        var stop = Sandbox.Apply("Codex", "Stop", """{"session_id":"unknown"}""");
         Assert.False(stop.ShouldNotify);
         Assert.False(Sessions().ContainsKey("codex:unknown"));
     }
@@ -73,17 +69,17 @@ public class HookCommandTests
     public void Repeated_push_notifies_once()
     {
         using var sandbox = new Sandbox();
-        Apply("Claude", "UserPromptSubmit", """{"session_id":"c1"}""");
-        Assert.True(Apply("Claude", "Stop", """{"session_id":"c1"}""").ShouldNotify);
-        Assert.False(Apply("Claude", "Stop", """{"session_id":"c1"}""").ShouldNotify);
+        Sandbox.Apply("Claude", "UserPromptSubmit", """{"session_id":"c1"}""");
+        Assert.True(Sandbox.Apply("Claude", "Stop", """{"session_id":"c1"}""").ShouldNotify);
+        Assert.False(Sandbox.Apply("Claude", "Stop", """{"session_id":"c1"}""").ShouldNotify);
     }
 
     [Fact]
     public void Permission_without_session_id_takes_the_agents_session()
     {
         using var sandbox = new Sandbox();
-        Apply("Codex", "UserPromptSubmit", """{"session_id":"s1","cwd":"/w"}""");
-        var permission = Apply("Codex", "PermissionRequest", """{"cwd":"/w","tool_name":"Bash","tool_input":{"command":"ls"}}""");
+        Sandbox.Apply("Codex", "UserPromptSubmit", """{"session_id":"s1","cwd":"/w"}""");
+        var permission = Sandbox.Apply("Codex", "PermissionRequest", """{"cwd":"/w","tool_name":"Bash","tool_input":{"command":"ls"}}""");
         Assert.True(permission.ShouldNotify);
         Assert.Equal("codex:s1", permission.NotificationSessionKey);
         Assert.Equal(("permission", """Bash: {"command":"ls"}"""), (Sessions()["codex:s1"].State, Sessions()["codex:s1"].Message));
@@ -94,9 +90,9 @@ public class HookCommandTests
     public void Done_sessions_and_old_notifications_expire()
     {
         using var sandbox = new Sandbox();
-        Apply("Codex", "UserPromptSubmit", """{"session_id":"s1"}""");
-        Apply("Codex", "Stop", """{"session_id":"s1"}""");
-        Apply("Codex", "UserPromptSubmit", """{"session_id":"s2"}""");
+        Sandbox.Apply("Codex", "UserPromptSubmit", """{"session_id":"s1"}""");
+        Sandbox.Apply("Codex", "Stop", """{"session_id":"s1"}""");
+        Sandbox.Apply("Codex", "UserPromptSubmit", """{"session_id":"s2"}""");
         var store = new LocalStateStore(VibeLinkConfig.Load());
         var state = JsonNode.Parse(File.ReadAllText(store.StatePath))!;
         foreach (var session in new[] { "codex:s1", "codex:s2" })

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless;
 using VibeLink.Windows.Tests;
@@ -47,6 +48,13 @@ internal sealed class Sandbox : IDisposable
 
         Directory.Delete(Root, true);
     }
+
+    /// <summary>
+    /// Records a hook event as the hook command does, in this process.
+    /// </summary>
+    public static StateTransition Apply(string agent, string eventName, string payload) =>
+        new LocalStateStore(VibeLinkConfig.Load()).ApplyEvent(
+            HookCommandRunner.BuildEvent(agent, eventName, JsonDocument.Parse(payload).RootElement));
 
     /// <summary>
     /// Runs the built program as the tools run it: a hook command with the payload on stdin.

@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -10,15 +9,11 @@ namespace VibeLink.Windows.Tests;
 
 public class WindowTests
 {
-    internal static void Record(string agent, string eventName, string payload) =>
-        new LocalStateStore(VibeLinkConfig.Load()).ApplyEvent(
-            HookCommandRunner.BuildEvent(agent, eventName, JsonDocument.Parse(payload).RootElement));
-
     [AvaloniaFact]
     public void Window_shows_the_view_model_and_every_button_has_its_command()
     {
         using var sandbox = new Sandbox();
-        Record("Codex", "UserPromptSubmit", """{"session_id":"s1"}""");
+        Sandbox.Apply("Codex", "UserPromptSubmit", """{"session_id":"s1"}""");
         var window = new MainWindow();
         window.Show();
 
@@ -78,8 +73,8 @@ public class WindowTests
     {
         using var sandbox = new Sandbox();
         var viewModel = new MainWindowViewModel(new FakeDialogs());
-        Record("Codex", "UserPromptSubmit", """{"session_id":"s1"}""");
-        Record("Claude", "PermissionRequest", """{"session_id":"c1"}""");
+        Sandbox.Apply("Codex", "UserPromptSubmit", """{"session_id":"s1"}""");
+        Sandbox.Apply("Claude", "PermissionRequest", """{"session_id":"c1"}""");
         Assert.Equal("0", viewModel.CodexSummary.Total);
 
         viewModel.RefreshCommand.Execute(null);
