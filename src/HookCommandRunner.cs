@@ -54,18 +54,17 @@ internal static class HookCommandRunner
     {
         try
         {
-            using var document = JsonDocument.Parse(text);
-            if (document.RootElement.ValueKind == JsonValueKind.Object)
+            var payload = JsonSerializer.Deserialize<JsonElement>(text);
+            if (payload.ValueKind == JsonValueKind.Object)
             {
-                return document.RootElement.Clone();
+                return payload;
             }
         }
         catch (JsonException)
         {
         }
 
-        using var empty = JsonDocument.Parse("{}");
-        return empty.RootElement.Clone();
+        return JsonSerializer.Deserialize<JsonElement>("{}");
     }
 
     internal static HookEvent BuildEvent(string agent, string eventName, JsonElement payload)

@@ -764,7 +764,7 @@ internal sealed class LocalStateStore
         return Convert.ToHexString(bytes).ToLowerInvariant();
     }
 
-    private static double NowSeconds()
+    internal static double NowSeconds()
     {
         // Unix time in seconds with millisecond fraction, for example 1700000000.123.
         return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;

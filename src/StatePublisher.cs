@@ -49,7 +49,7 @@ internal sealed class StatePublisher
             string.Join('|', session.State, sessionKey, session.EventId ?? ""),
             sessionKey,
             session,
-            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0);
+            LocalStateStore.NowSeconds());
 
     private async Task<string> PublishAsync(IReadOnlyDictionary<string, SessionSnapshot> sessions, StoredNotification? notification)
     {

@@ -63,7 +63,7 @@ internal sealed class VibeLinkClient
         JsonElement answer = default;
         try
         {
-            answer = JsonDocument.Parse(text).RootElement;
+            answer = JsonSerializer.Deserialize<JsonElement>(text);
         }
         catch (JsonException)
         {
