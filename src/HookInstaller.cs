@@ -237,21 +237,18 @@ internal sealed class HookInstaller
 
     private static JsonObject LoadRoot(string path)
     {
-        try
-        {
-            if (!File.Exists(path))
-            {
-                return new JsonObject();
-            }
-
-            // A missing, unreadable or non-object file is treated as empty, so a later write
-            // replaces its whole content with only the hooks.
-            return JsonNode.Parse(File.ReadAllText(path)) as JsonObject ?? new JsonObject();
-        }
-        catch
+        if (!File.Exists(path))
         {
             return new JsonObject();
         }
+
+        // A missing or blank file is treated as empty. An unreadable file, invalid JSON or a
+        // non-object root throws, so a write never replaces the user's other settings with only
+        // the hooks.
+        var text = File.ReadAllText(path);
+        return string.IsNullOrWhiteSpace(text)
+            ? new JsonObject()
+            : JsonNode.Parse(text) as JsonObject ?? throw new InvalidDataException($"{path} 不是 JSON 对象。");
     }
 
     private static JsonObject GetOrCreateHooks(JsonObject root)
@@ -379,9 +376,17 @@ internal sealed class HookInstaller
             return false;
         }
 
-        // The exe path lets a hook whose decoded text names this exe's file, but not the product,
-        // still count as installed.
-        return NodeContainsVibeLinkCommand(LoadRoot(path), marker, exePath);
+        try
+        {
+            // The exe path lets a hook whose decoded text names this exe's file, but not the
+            // product, still count as installed.
+            return NodeContainsVibeLinkCommand(LoadRoot(path), marker, exePath);
+        }
+        catch
+        {
+            // A file that cannot be read as settings holds no hook that counts.
+            return false;
+        }
     }
 
     private static readonly JsonSerializerOptions JsonOptions = new()

@@ -91,7 +91,7 @@ internal sealed class LocalStateStore
                     Workspace = hookEvent.Workspace ?? fallback?.Workspace,
                     Message = hookEvent.Message ?? MessageFromToolPayload(hookEvent.Payload),
                     ContextPercent = metadata.ContextPercent ?? existing?.ContextPercent ?? fallback?.ContextPercent,
-                    UpdatedAt = StableNotificationTimestamp(existing, hookEvent, eventId, now),
+                    UpdatedAt = StableNotificationTimestamp(existing, fallback, hookEvent, eventId, now),
                     EventId = eventId,
                     ThreadName = metadata.ThreadName ?? existing?.ThreadName ?? fallback?.ThreadName
                 };
@@ -567,6 +567,7 @@ internal sealed class LocalStateStore
 
     private static double StableNotificationTimestamp(
         SessionSnapshot? existing,
+        SessionSnapshot? fallback,
         HookEvent hookEvent,
         string eventId,
         double now)
@@ -576,14 +577,15 @@ internal sealed class LocalStateStore
             return now;
         }
 
-        // The original timestamp is kept only when everything matches, including the event id.
-        // Repeated identical push events then keep their sort order and do not extend their TTL.
+        // The original timestamp is kept only when everything matches, including the event id, with
+        // the fallbacks filled in as the stored snapshot has them. Repeated identical push events
+        // then keep their sort order and do not extend their TTL.
         return existing.Agent == hookEvent.Agent
             && existing.State == hookEvent.State
             && existing.EventName == hookEvent.EventName
-            && existing.SessionId == hookEvent.SessionId
-            && existing.Workspace == hookEvent.Workspace
-            && existing.Message == hookEvent.Message
+            && existing.SessionId == (hookEvent.SessionId ?? fallback?.SessionId)
+            && existing.Workspace == (hookEvent.Workspace ?? fallback?.Workspace)
+            && existing.Message == (hookEvent.Message ?? MessageFromToolPayload(hookEvent.Payload))
             && existing.EventId == eventId
             ? existing.UpdatedAt
             : now;

@@ -509,7 +509,7 @@ public sealed class MainWindowViewModel : ViewModelBase
 
     /// <summary>
     /// Programmatic fill; the flag stops each digit setter from raising PairCode and CanPair six
-    /// times over.
+    /// times over, and they are raised once at the end.
     /// </summary>
     private void SetPairCode(string code)
     {
@@ -521,6 +521,9 @@ public sealed class MainWindowViewModel : ViewModelBase
         PairDigit4 = code.Length > 4 ? code[4].ToString() : "";
         PairDigit5 = code.Length > 5 ? code[5].ToString() : "";
         _isUpdatingPairDigits = false;
+        OnPropertyChanged(nameof(PairCode));
+        OnPropertyChanged(nameof(CanPair));
+        _pairCommand.RaiseCanExecuteChanged();
     }
 
     /// <summary>

@@ -33,10 +33,10 @@ internal sealed class VibeLinkConfig
     [JsonIgnore]
     public DateTimeOffset? LastPublishedAt
     {
-        // Stored as fractional Unix seconds; 1700000000.1234 becomes 1700000000123 ms, so anything
-        // below a millisecond is dropped.
+        // Stored as fractional Unix seconds; 1700000000.1234 becomes 1700000000123 ms, rounded to
+        // the nearest millisecond so a stored value just below it reads back unchanged.
         get => LastPublishedAtUnix is { } unixSeconds
-            ? DateTimeOffset.FromUnixTimeMilliseconds((long)(unixSeconds * 1000))
+            ? DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Round(unixSeconds * 1000))
             : null;
         // Round-trips at millisecond precision: 1700000000123 ms is stored as 1700000000.123.
         set => LastPublishedAtUnix = value is { } timestamp

@@ -66,6 +66,14 @@ public class WindowTests
         Assert.Equal("x", root["model"]!.GetValue<string>());
         Assert.Equal("""[{"hooks":[{"type":"command","command":"other-tool stop"}]}]""", root["hooks"]!["Stop"]!.ToJsonString());
         Assert.Null(root["hooks"]!["UserPromptSubmit"]);
+
+        var commented = "{\n  // mine\n  \"model\": \"x\"\n}";
+        File.WriteAllText(HookInstaller.ClaudeSettingsPath, commented);
+        viewModel.InstallHooksCommand.Execute(null);
+        Assert.StartsWith("hook 安装失败", viewModel.DebugMessage);
+        viewModel.UninstallHooksCommand.Execute(null);
+        Assert.StartsWith("hook 卸载失败", viewModel.DebugMessage);
+        Assert.Equal(commented, File.ReadAllText(HookInstaller.ClaudeSettingsPath));
     }
 
     [Fact]
