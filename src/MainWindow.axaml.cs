@@ -149,7 +149,7 @@ namespace VibeLink.Windows
                                 CreateDialogButton(
                                     "知道了",
                                     isDefault: true,
-                                    dialogResult => dialogResult.Close(true))
+                                    window => window.Close(true))
                             }
                         }
                     }
@@ -766,11 +766,11 @@ namespace VibeLink.Windows
                                 CreateDialogButton(
                                     cancelText,
                                     isDefault: false,
-                                    dialogResult => dialogResult.Close(false)),
+                                    window => window.Close(false)),
                                 CreateDialogButton(
                                     confirmText,
                                     isDefault: true,
-                                    dialogResult => dialogResult.Close(true),
+                                    window => window.Close(true),
                                     isDanger: true)
                             }
                         }
