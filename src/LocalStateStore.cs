@@ -106,14 +106,13 @@ internal sealed class LocalStateStore
         }
 
         var (sessionKey, session) = EventNotificationSession(hookEvent, sessions);
-        var state2 = session?.State;
-        var signature = NotificationSignature(state2, sessionKey, session);
+        var signature = NotificationSignature(session?.State, sessionKey, session);
         // A push happens only when the signature differs from the last stored one for this key.
         // The same state, key and event id repeated never notifies twice.
         var shouldPush = session != null
             && signature != null
             && sessionKey != null
-            && !state.NotificationSignatures.GetValueOrDefault(sessionKey!, string.Empty).Equals(signature, StringComparison.Ordinal);
+            && !state.NotificationSignatures.GetValueOrDefault(sessionKey, string.Empty).Equals(signature, StringComparison.Ordinal);
 
         if (shouldPush)
         {
@@ -394,7 +393,7 @@ internal sealed class LocalStateStore
                     var pendingKey = PopMatchedPendingCallKey(matchKey, tracker.PendingTools);
                     if (!string.IsNullOrWhiteSpace(pendingKey))
                     {
-                        return pendingKey!;
+                        return pendingKey;
                     }
 
                     if (!string.IsNullOrWhiteSpace(toolUseId))
@@ -415,7 +414,7 @@ internal sealed class LocalStateStore
                 var matchedPending = MatchedPendingCallKey(matchKey, tracker.PendingTools);
                 if (!string.IsNullOrWhiteSpace(matchedPending))
                 {
-                    return matchedPending!;
+                    return matchedPending;
                 }
                 tracker.PermissionSeq++;
                 return $"P{tracker.PermissionSeq}";
@@ -436,7 +435,7 @@ internal sealed class LocalStateStore
     private static string? MatchedPendingCallKey(string? matchKey, Dictionary<string, PendingTool> pendingTools)
     {
         if (!string.IsNullOrWhiteSpace(matchKey)
-            && pendingTools.TryGetValue(matchKey!, out var pending)
+            && pendingTools.TryGetValue(matchKey, out var pending)
             && !string.IsNullOrWhiteSpace(pending.CallKey))
         {
             return pending.CallKey;
@@ -452,7 +451,7 @@ internal sealed class LocalStateStore
     private static string? PopMatchedPendingCallKey(string? matchKey, Dictionary<string, PendingTool> pendingTools)
     {
         if (!string.IsNullOrWhiteSpace(matchKey)
-            && pendingTools.Remove(matchKey!, out var pending)
+            && pendingTools.Remove(matchKey, out var pending)
             && !string.IsNullOrWhiteSpace(pending.CallKey))
         {
             return pending.CallKey;
@@ -757,7 +756,7 @@ internal sealed class LocalStateStore
         // falls back to its SHA-256 hex, which is also cut to 12.
         var raw = new string(value.Trim().Where(ch => char.IsLetterOrDigit(ch) || ch == '-' || ch == '_').ToArray());
         var result = raw.Length == 0 ? StableHash(value) : raw;
-        return result[..Math.Min(12, result.Length == 0 ? 64 : result.Length)];
+        return result[..Math.Min(12, result.Length)];
     }
 
     private static string StableHash(string value)

@@ -55,7 +55,7 @@ internal sealed class VibeLinkConfig
     public static string ConfigPath => Path.Combine(ConfigDirectory, "config.json");
 
     [JsonIgnore]
-    public string EffectiveStateDirectory => string.IsNullOrWhiteSpace(StateDirectory) ? ConfigDirectory : StateDirectory!;
+    public string EffectiveStateDirectory => string.IsNullOrWhiteSpace(StateDirectory) ? ConfigDirectory : StateDirectory;
 
     [JsonIgnore]
     public bool IsPaired => !string.IsNullOrWhiteSpace(PairId) && !string.IsNullOrWhiteSpace(PairSecret);
